@@ -82,7 +82,7 @@ namespace FreeRitual
             // the classes nested in this one, under the id given above.
             harmony.PatchAll();
 
-            Log.Message($"[FreeRitual] Patches applied");
+            Log.Message("[FreeRitual] Patches applied");
         }
 
         [HarmonyPatch(typeof(LordJob_Ritual), "Notify_InMentalState")]
@@ -310,7 +310,7 @@ namespace FreeRitual
             RitualRole __instance,
             ref bool __result )
             {
-                if (!FreeRitualSettings.RoleFreeChild) return true;; 
+                if (!FreeRitualSettings.RoleFreeChild) return true;
                 
                 Precept_Role role = p.Ideo?.GetRole(p);
                 // The ritual is taken from the running lord job first, then from the assignments,
