@@ -703,7 +703,7 @@ namespace FreeRitual
                 Pawn pawn = ritual.assignments.AssignedPawns("prisoner").FirstOrDefault<Pawn>();
                 if (pawn != null && pawn.Spawned)
                 {
-                    __result = (TargetInfo)(Thing)pawn;
+                    __result = pawn;
                     return false;
                 }
                 
