@@ -726,16 +726,16 @@ namespace FreeRitual
             {
                 if (!FreeRitualSettings.RoleFreeChild) return true;
 
-                foreach (RoleRequirement requirements in __instance.def.roleRequirements)
+                foreach (RoleRequirement requirement in __instance.def.roleRequirements)
                 {
                     
-                    if (!requirements.Met(p, __instance))
+                    if (!requirement.Met(p, __instance))
                     {
                         // For a role with a MinSkillAny requirement and one other requirement, a
                         // pawn that misses only the skill passes with RoleFreeSkill on and fails
                         // with it off; the first failing requirement that is not waived ends the
                         // loop.
-                        if (FreeRitualSettings.RoleFreeSkill && requirements is RoleRequirement_MinSkillAny)
+                        if (FreeRitualSettings.RoleFreeSkill && requirement is RoleRequirement_MinSkillAny)
                         {
                             continue; 
                         }
