@@ -560,7 +560,7 @@ namespace FreeRitual
                 Precept_Ritual precept,
                 bool skipReason,
                 ref bool __result,
-                RitualRoleIdeoRoleChanger __instance)
+                RitualRoleWarden __instance)
             {
                 if (!FreeRitualSettings.RoleFreeChild) return true;
                 if (!p.RaceProps.Humanlike)
@@ -635,7 +635,7 @@ namespace FreeRitual
                 Precept_Ritual precept,
                 bool skipReason,
                 ref bool __result,
-                RitualRoleIdeoRoleChanger __instance)
+                RitualRolePrisoner __instance)
             {
                 if (!FreeRitualSettings.RoleFreeChild && !FreeRitualSettings.RolePrisonerFreeGuest) return true;
                 if (!p.RaceProps.Humanlike)
